@@ -317,6 +317,7 @@ namespace torneTec.SessionManagerGUI.IMConfigManager
                             ConsoleWriter.WriteUsageLicB();
                             break;
                         default:
+                            rc = ReturnCode.CommandLineSyntax;
                             ConsoleWriter.WriteConsole("SYNTAX ERROR -->");
                             ConsoleWriter.WriteUsage();
                             break;

@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using torneTec.SessionManagerCommon;
 using torneTec.SessionManagerGUI.Logging;
 
 namespace torneTec.SessionManagerGUI.IMConfigManager
