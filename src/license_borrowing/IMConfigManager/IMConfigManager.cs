@@ -62,7 +62,6 @@ namespace torneTec.SessionManagerGUI.IMConfigManager
             {
                 // copy changes
                 File.Copy(path, configFile.FullName, true);
-                SystemService.AddModifyRightForEveryone(configFile);
                 success = true;
 
             }

@@ -244,18 +244,13 @@ namespace torneTec.SessionManagerGUI.IMConfigManager
             {
                 DirectoryInfo tmp = new DirectoryInfo(System.IO.Path.GetTempPath());
                 DirectoryInfo torneTecInstallationManagerTempFolderTORNETEC = tmp.CreateSubdirectory("torneTec");
-                SystemService.AddModifyRightForEveryone(torneTecInstallationManagerTempFolderTORNETEC);
                 DirectoryInfo torneTecInstallationManagerTempFolderInstallationManager = torneTecInstallationManagerTempFolderTORNETEC.CreateSubdirectory("InstallationManager");
-                SystemService.AddModifyRightForEveryone(torneTecInstallationManagerTempFolderInstallationManager);
                 DirectoryInfo torneTecInstallationManagerTempFolderIMConfigManager = torneTecInstallationManagerTempFolderInstallationManager.CreateSubdirectory("IMConfigManager");
-                SystemService.AddModifyRightForEveryone(torneTecInstallationManagerTempFolderIMConfigManager);
                 DirectoryInfo torneTecInstallationManagerTempFolder = torneTecInstallationManagerTempFolderIMConfigManager.CreateSubdirectory("InitializeLicB");
                 location = torneTecInstallationManagerTempFolder;
-                SystemService.AddModifyRightForEveryone(torneTecInstallationManagerTempFolder);
                 TraceLogger.LogInfo("Tempfolder created: '" + torneTecInstallationManagerTempFolder.FullName + "'");
                 torneTecInstallationManagerTempFolder.Delete(true);
                 torneTecInstallationManagerTempFolder.Create();
-                SystemService.AddModifyRightForEveryone(torneTecInstallationManagerTempFolder);
                 TraceLogger.LogInfo("Tempfolder cleared: '" + torneTecInstallationManagerTempFolder.FullName + "'");
                 using (ZipArchive archive = ZipFile.Open(filePath, ZipArchiveMode.Read))
                 {
